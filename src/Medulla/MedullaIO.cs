@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Net.Http;
 using System.Net;
-using CycleGUI.UserInterfaces;
 using CycleGUI.PlatformSpecific.Windows;
 using FundamentalLib;
 using FundamentalLib.Utilities;
@@ -126,8 +125,7 @@ namespace Medulla
                 wtray.SetIcon(MedullaUI.icoBytes, "Medulla Minimal UI");
                 wtray.OnDblClick += () =>
                 {
-                    // The URL uses CPort, not WPort, even though CPort is described as deprecated.
-                    var url = $"http://127.0.0.1:{CPort}/";
+                    var url = $"http://127.0.0.1:{WPort}/";
                     try
                     {
                         // UseShellExecute is required for a URL to open in the default browser

@@ -180,6 +180,47 @@ namespace Medulla
 			th.Start();
 		}
 
+		/// <summary>
+		/// Runs a command as the Terminal panel does and gives what it shows: a collection item by
+		/// item, or " > error:" and the message.
+		/// </summary>
+		internal static string RunCommand(string content)
+		{
+			try
+			{
+				var ret = Medulla.Core.MedullaScriptEngine.ExecuteCommand(content);
+
+				if (ret != null && ret.GetType().GetInterfaces().Any(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ICollection<>)) && ret is System.Collections.IEnumerable enumerable)
+				{
+					var list = new List<string>();
+
+					foreach (var item in enumerable)
+					{
+						list.Add(item?.ToString() ?? "null");
+					}
+
+					var sb = new StringBuilder();
+					sb.AppendLine($"Array [{list.Count}]:");
+					for (int i = 0; i < list.Count; i++)
+					{
+						sb.AppendLine($"[{i}]: {list[i]}");
+					}
+
+					return sb.ToString();
+				}
+				else
+				{
+					return ret?.ToString() ?? " > void return ";
+				}
+
+			}
+			catch (Exception ex)
+			{
+				DLog.Log($"Medulla2 Script Error:{ex.Message}, Stack:\n{ex.StackTrace}.");
+				return " > error:" + ex.Message;
+			}
+		}
+
 		static string JoinWrapper<T>(string a, IEnumerable<T> b) { return string.Join(a, b); }
 
 		static Dictionary<string, Action> forces = new();
@@ -271,39 +312,7 @@ namespace Medulla
 								var (input, content) = terminalpb.ChatBox("Console", appending, 18);
 								if (input)
 								{
-									try
-									{
-										var ret = Medulla.Core.MedullaScriptEngine.ExecuteCommand(content);
-
-										if (ret != null && ret.GetType().GetInterfaces().Any(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ICollection<>)) && ret is System.Collections.IEnumerable enumerable)
-										{
-											var list = new List<string>();
-
-											foreach (var item in enumerable)
-											{
-												list.Add(item?.ToString() ?? "null");
-											}
-
-											var sb = new StringBuilder();
-											sb.AppendLine($"Array [{list.Count}]:");
-											for (int i = 0; i < list.Count; i++)
-											{
-												sb.AppendLine($"[{i}]: {list[i]}");
-											}
-
-											appending = [content, sb.ToString()];
-										}
-										else
-										{
-											appending = [content, ret?.ToString() ?? " > void return "];
-										}
-
-									}
-									catch (Exception ex)
-									{
-										appending = [content, " > error:" + ex.Message];
-										DLog.Log($"Medulla2 Script Error:{ex.Message}, Stack:\n{ex.StackTrace}.");
-									}
+									appending = [content, RunCommand(content)];
 									terminalpb.Panel.Repaint(true);
 								}
 
@@ -844,6 +853,7 @@ namespace Medulla
 
 						Zok[] source = obj.GetType().GetFields()
 							.Concat(obj.GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
+							.Distinct()
 							.Where(info => Attribute.IsDefined(info, typeof(Medulla.Types.IOObjectMonitor)))
 							.Select(GoZok).ToArray();
 

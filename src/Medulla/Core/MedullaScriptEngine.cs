@@ -72,8 +72,8 @@ namespace Medulla.Core
         private static object PerformAction(string firstToken,char c,string expr)
         {
             // Splits on single spaces and rejoins a quoted run into one token, dropping the quotes
-            // and joining its pieces without spaces, so "\"a b\"" becomes "ab". An unterminated
-            // quote takes the rest of the line.
+            // and keeping its spaces, so "\"a b\"" becomes "a b" and "\"ab\"" becomes "ab". An
+            // unterminated quote takes the rest of the line.
             string[] getParams(string istr)
             {                
                 var arr = istr.Split(' ');
@@ -82,15 +82,10 @@ namespace Medulla.Core
                 {
                     if (arr[i].StartsWith("\""))
                     {
-                        var tmp = arr[i].TrimStart('"');
-                        do
-                        {
-                            i++;
-                            if (i >= arr.Length)
-                                break;
-                            tmp += arr[i].TrimEnd('"');
-                        } while (!arr[i].EndsWith("\""));
-                        result.Add(tmp);
+                        var tmp = arr[i].Substring(1);
+                        while (!tmp.EndsWith("\"") && i + 1 < arr.Length)
+                            tmp += " " + arr[++i];
+                        result.Add(tmp.TrimEnd('"'));
                     } else
                     {
                         result.Add(arr[i]);
