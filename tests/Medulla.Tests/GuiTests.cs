@@ -73,11 +73,11 @@ namespace Medulla.Tests
             Assert.Contains("Properties(InitParams): Property Name | Value\nMode | \"idle\"", screen);
             details.Act("Display As Description");
             Assert.Contains("Speed in rpm | 3", details.Look());
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(Details("medulla").Look(), "log_writer"));
+            Assert.Single(Regex.Matches(Details("medulla").Look(), "log_writer"));
 
             details.Act("Actions", 1);
             details.Look();
-            Assert.Contains("ex=System.Reflection.TargetInvocationException", Find("Alert").Look());
+            Assert.Contains("InvalidOperationException: boom", Find("Alert").Close());
             details.Act("Actions", 0);
             details.Look();
             Assert.Equal(0, gadget.speed);
