@@ -49,10 +49,14 @@ namespace Medulla.Tests
             return panel;
         }
 
-        static readonly Lazy<object> localGUI = new(() => Run("medulla DisplayLocalGUI") ?? "shown");
+        static readonly Lazy<Panel> localGUI = new(() =>
+        {
+            Run("medulla DisplayLocalGUI");
+            return MedullaUI.MainPanel;
+        });
 
         /// <summary>The main panel, with the local GUI shown once.</summary>
-        public static Panel Main => localGUI.Value != null ? MedullaUI.MainPanel : null;
+        public static Panel Main => localGUI.Value;
 
         /// <summary>Runs the program as a user does, in a new folder holding startup.iocmd.</summary>
         public static Process Start(string startup)
