@@ -220,7 +220,7 @@ namespace Medulla
                 for (int i = 0; i < r.LoaderExceptions.Length; i++)
                 {
                     Exception e = r.LoaderExceptions[i];
-                    Type? t = r.Types[i];
+                    string? t = (e as TypeLoadException)?.TypeName;
                     Console.WriteLine($"[IO] Load {dll}.{t} failed:" + e.FormatEx());
                 }
                 // Types that failed to load are null in this array; they are filtered out below.
@@ -242,7 +242,7 @@ namespace Medulla
                         for (int i = 0; i < excet.LoaderExceptions.Length; i++)
                         {
                             Exception e = excet.LoaderExceptions[i];
-                            Type? t = excet.Types[i];
+                            string? t = (e as TypeLoadException)?.TypeName;
                             Console.WriteLine($"[IO] Load {dll}.{t} failed:" + e.FormatEx());
                         }
                     }
@@ -257,8 +257,8 @@ namespace Medulla
             }
             ConstructorInfo constructorInfo;
             // GetConstructor returns null, not an exception, when no public parameterless
-            // constructor exists.
-            try { constructorInfo = tgtType.GetConstructor(Type.EmptyTypes); }
+            // constructor exists, so that case throws here and is reported below.
+            try { constructorInfo = tgtType.GetConstructor(Type.EmptyTypes) ?? throw new MissingMethodException(tgtType.FullName + " has no public parameterless constructor"); }
             catch (Exception e)
             {
                 Console.WriteLine($"[IO] {dll} MainIOObject initialization failed:" + e.Message);

@@ -223,7 +223,7 @@ namespace Medulla
 
 		static string JoinWrapper<T>(string a, IEnumerable<T> b) { return string.Join(a, b); }
 
-		static Dictionary<string, Action> forces = new();
+		static ConcurrentDictionary<string, Action> forces = new();
 
 		private static PanelBuilder.CycleGUIHandler MainPanelHandler()
 		{
@@ -369,6 +369,7 @@ namespace Medulla
 
 							DObject.PostItem[] cache = null;
 							int playid = -1;
+							object playLock = new();
 
 							int autoPlayStartId = -1;
 							bool restart_play = false;
@@ -461,20 +462,40 @@ namespace Medulla
 								string filter = pb2.TextInput("Filter(RegEx)", ".*", ".*").input;
 								if (pb2.Button("Load Local Recordings"))
 								{
-									cache = DObject.IndexLog("dlog");
-									var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
-									cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
-									playid = -1;
+									try
+									{
+										var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
+										lock (playLock)
+										{
+											cache = DObject.IndexLog("dlog");
+											cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
+											playid = autoPlayStartId = -1;
+										}
+									}
+									catch (ArgumentException ex)
+									{
+										UITools.Alert("Invalid filter: " + ex.Message, "Alert");
+									}
 								}
 
 								if (pb2.Button("Load From other dir"))
 								{
 									if (UITools.FileBrowser("Select dlog folder", out var dir, Path.Combine(Directory.GetCurrentDirectory(), "dlog"), true))
 									{
-										cache = DObject.IndexLog(dir);
-										var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
-										cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
-										playid = -1;
+										try
+										{
+											var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
+											lock (playLock)
+											{
+												cache = DObject.IndexLog(dir);
+												cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
+												playid = autoPlayStartId = -1;
+											}
+										}
+										catch (ArgumentException ex)
+										{
+											UITools.Alert("Invalid filter: " + ex.Message, "Alert");
+										}
 									}
 								}
 
@@ -484,10 +505,13 @@ namespace Medulla
 									float fid = playid;
 									if (pb2.DragFloat("Progress", ref fid, 1, 0, cache.Length - 1, true))
 									{
-										playid = (int)fid;
-										autoPlayStartId = playid;
-										stDt = DateTime.Now;
-										restart_play = true;
+										lock (playLock)
+										{
+											playid = (int)fid;
+											autoPlayStartId = playid;
+											stDt = DateTime.Now;
+											restart_play = true;
+										}
 									}
 									pb2.SeparatorText("Playback control");
 
@@ -508,26 +532,29 @@ namespace Medulla
 
 													var elapsed = DateTime.Now - stDt;
 													int lm = 0;
-													while ((playid + 1 < cache.Length) && (cache[playid + 1].time - cache[Math.Max(autoPlayStartId, 0)].time < elapsed))
+													lock (playLock)
 													{
-														if (restart_play)
-															break;
+														while ((playid + 1 < cache.Length) && (cache[playid + 1].time - cache[Math.Max(autoPlayStartId, 0)].time < elapsed))
+														{
+															if (restart_play)
+																break;
 
-														cache[playid + 1].Repost(true);
-														playid++;
-														lm++;
-														if (lm > 20)
-														{
-															Console.WriteLine("Replaying too many packets, thresholding...");
+															cache[playid + 1].Repost(true);
+															playid++;
+															lm++;
+															if (lm > 20)
+															{
+																Console.WriteLine("Replaying too many packets, thresholding...");
+															}
 														}
-													}
-													if (playid + 1 >= cache.Length)
-													{
-														stDt = DateTime.Now;
-														if (repeat)
+														if (playid + 1 >= cache.Length)
 														{
-															playid = -1;
-															autoPlayStartId = 0;
+															stDt = DateTime.Now;
+															if (repeat)
+															{
+																playid = -1;
+																autoPlayStartId = 0;
+															}
 														}
 													}
 													Thread.Sleep(1);
@@ -807,7 +834,7 @@ namespace Medulla
 										object val;
 										if (value == "")
 										{
-											forces.Remove(key);
+											forces.TryRemove(key, out _);
 											return "";
 										}
 										if (fi.FieldType == typeof(string))
@@ -820,10 +847,10 @@ namespace Medulla
 											{
 												val = TypeDescriptor.GetConverter(fi.FieldType).ConvertFromString(value);
 											}
-											catch (Exception ex)
+											catch (Exception)
 											{
 												Console.WriteLine($"Convert {objName}.{fi.Name} from {value} failed, expect {fi.FieldType.Name} type");
-												throw ex;
+												throw;
 											}
 										}
 										else
@@ -832,10 +859,10 @@ namespace Medulla
 											{
 												val = JsonConvert.DeserializeObject(value, fi.FieldType);
 											}
-											catch (Exception ex)
+											catch (Exception)
 											{
 												Console.WriteLine($"Deserializing using JSON for {objName}.{fi.Name} from {value} failed, expect {fi.FieldType.Name} type");
-												throw ex;
+												throw;
 											}
 										}
 
@@ -915,7 +942,7 @@ namespace Medulla
 								{
 									// do highlight
 
-									if (!zok.fval().Equals(zok.sigattr.watchVal))
+									if (!Equals(zok.fval(), zok.sigattr.watchVal))
 									{
 										row.SetColor(Color.Red);
 									}
@@ -935,7 +962,14 @@ namespace Medulla
 									}
 									else if (xz == 1)
 									{
-										zok.force = zok.update();
+										try
+										{
+											zok.force = zok.update();
+										}
+										catch (Exception ex)
+										{
+											UITools.Alert("Error setting field " + zok.name + ": " + ex.FormatEx());
+										}
 									}
 								}
 								else

@@ -239,6 +239,11 @@ namespace Medulla.Tests
             example.Recording = false;
             var posts = DObject.IndexLog("dlog");
             byte[] Data(int i) => posts[i].Repost(false).data;
+            panel.Act("Filter(RegEx)", "exam(");
+            panel.Act("Load Local Recordings");
+            panel.Look();
+            Assert.Contains("Invalid filter", Find("Alert").Close());
+            Assert.Contains("--- Frames:-1/2 ---", panel.Look());
             panel.Act("Filter(RegEx)", "exam");
             panel.Act("Load Local Recordings");
             Assert.DoesNotContain("Frames:", panel.Look());

@@ -90,6 +90,8 @@ namespace Medulla.Tests
             Assert.Equal([true, 1.5f, 2.25, "ab", new byte[] { 1, 255 }, "a  b"], args.got);
             Run("args Rest maker 1 two");
             Assert.Equal([Objects["maker"], new[] { "1", "two" }], args.got);
+            Run("args Rest maker maker two");
+            Assert.Equal([Objects["maker"], new[] { "maker", "two" }], args.got);
             Assert.Equal("Method args.Nope not found", Assert.Throws<Exception>(() => Run("args Nope 1")).Message);
             Assert.Contains("参数不足", Assert.Throws<Exception>(() => Run("args Pair 0x01 0x02")).Message);
         }

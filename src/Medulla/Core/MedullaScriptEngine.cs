@@ -344,7 +344,7 @@ namespace Medulla.Core
                         throw new Exception($"对象{obj}方法{tokens[0]}参数不足");
                     parObjs[i] = tokens[iter++];
                 }
-                else if (iter < tokens.Length && Objects.ContainsKey(tokens[iter]))
+                else if (paras[i].ParameterType != typeof(object[]) && iter < tokens.Length && Objects.ContainsKey(tokens[iter]))
                 {
                     parObjs[i] = Objects[tokens[iter++]];
                 }
@@ -355,6 +355,8 @@ namespace Medulla.Core
                 }
                 else
                 {
+                    if (iter == tokens.Length)
+                        throw new Exception($"对象{obj}方法{tokens[0]}参数不足");
                     Console.WriteLine($"p{i}({paras[i].ParameterType.Name}) cannot resolve with {tokens[iter]}");
                 }
             }
