@@ -472,7 +472,7 @@ namespace Medulla
 											playid = autoPlayStartId = -1;
 										}
 									}
-									catch (ArgumentException ex)
+									catch (RegexParseException ex)
 									{
 										UITools.Alert("Invalid filter: " + ex.Message, "Alert");
 									}
@@ -492,7 +492,7 @@ namespace Medulla
 												playid = autoPlayStartId = -1;
 											}
 										}
-										catch (ArgumentException ex)
+										catch (RegexParseException ex)
 										{
 											UITools.Alert("Invalid filter: " + ex.Message, "Alert");
 										}
