@@ -28,14 +28,14 @@ namespace Medulla
 		internal static ConsoleConfig consoleconfig;
 		static Panel statPanel = null;
 
-		internal class Zok
+		internal class MonitoredField
 		{
 			public string name;
 			public string desc;
 
 			public Func<string> func, update;
 			public string force;
-			public Medulla.Types.IOObjectWatch sigattr;
+			public Medulla.Types.IOObjectWatch watch;
 			public Func<object> fval;
 			public string key;
 			public bool isprimitive;
@@ -71,9 +71,9 @@ namespace Medulla
 					{
 						obj?.SwitchTerminal(pb.Panel.Terminal);
 					}
-					foreach (var paneldict in panelDict.Values)
+					foreach (var panel in panelDict.Values)
 					{
-						paneldict?.SwitchTerminal(pb.Panel.Terminal);
+						panel?.SwitchTerminal(pb.Panel.Terminal);
 					}
 
 					statPanel?.SwitchTerminal(pb.Panel.Terminal);
@@ -109,9 +109,9 @@ namespace Medulla
 				{
 					obj.SwitchTerminal(GUI.localTerminal);
 				}
-				foreach (var paneldict in panelDict.Values)
+				foreach (var panel in panelDict.Values)
 				{
-					paneldict.SwitchTerminal(GUI.localTerminal);
+					panel.SwitchTerminal(GUI.localTerminal);
 				}
 
 				statPanel?.SwitchTerminal(GUI.localTerminal);
@@ -127,8 +127,8 @@ namespace Medulla
 		internal static byte[] icoBytes;
 		static MedullaUI()
 		{
-			Stream icoiStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(Assembly.GetExecutingAssembly().GetManifestResourceNames().First(p => p.Contains(".ico")));
-			icoBytes = new BinaryReader(icoiStream).ReadBytes((int)icoiStream.Length);
+			Stream icoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(Assembly.GetExecutingAssembly().GetManifestResourceNames().First(p => p.Contains(".ico")));
+			icoBytes = new BinaryReader(icoStream).ReadBytes((int)icoStream.Length);
 			DLog.MessagePosted += item =>
 			{
 				if (item.type == "$dobject>text")
@@ -227,7 +227,7 @@ namespace Medulla
 
 		private static PanelBuilder.CycleGUIHandler MainPanelHandler()
 		{
-			ConcurrentDictionary<string, Zok> viewSources = new();
+			ConcurrentDictionary<string, MonitoredField> viewSources = new();
 
 			return pb =>
 			{
@@ -240,12 +240,12 @@ namespace Medulla
 				{
 					if (toolboxid == 0)
 					{
-						bool test = false;
+						bool runOnStartup = false;
 						GUI.PromptAndWaitPanel(pb_setting =>
 						{
 							pb_setting.Panel.ShowTitle("Medulla Settings");
 							pb_setting.DisplayFileLink("startup.iocmd", "Edit Startup Script");
-							pb_setting.Toggle("Run on startup", ref test);
+							pb_setting.Toggle("Run on startup", ref runOnStartup);
 							if (pb_setting.Closing())
 								pb_setting.Panel.Exit();
 						});
@@ -274,7 +274,7 @@ namespace Medulla
 									if (a.isprimitive)
 									{
 										Single oo = (o is bool b) ? (b ? 1 : 0) : Convert.ToSingle(o);
-										if (statPb.MiniPlot(listval, (float)oo))
+										if (statPb.MiniPlot(listval, oo))
 											viewSources.TryRemove(a.key, out var removed);
 									}
 									else
@@ -440,14 +440,14 @@ namespace Medulla
 									MedullaUtilities.ClearRecordings();
 									recorded = 0;
 
-									GUI.PromptAndWaitPanel(ppb =>
+									GUI.PromptAndWaitPanel(archivePb =>
 									{
-										ppb.Panel.TopMost().InitSize(400).AutoSize().ShowTitle("Archive completed").Modal();
-										ppb.Label(ret);
-										ppb.DisplayFileLink(Path.GetFullPath(fn), "Show");
-										ppb.Separator();
-										if (ppb.Button("OK"))
-											ppb.Panel.Exit();
+										archivePb.Panel.TopMost().InitSize(400).AutoSize().ShowTitle("Archive completed").Modal();
+										archivePb.Label(ret);
+										archivePb.DisplayFileLink(Path.GetFullPath(fn), "Show");
+										archivePb.Separator();
+										if (archivePb.Button("OK"))
+											archivePb.Panel.Exit();
 									});
 								}
 
@@ -531,7 +531,7 @@ namespace Medulla
 													restart_play = false;
 
 													var elapsed = DateTime.Now - stDt;
-													int lm = 0;
+													int replayed = 0;
 													lock (playLock)
 													{
 														while ((playid + 1 < cache.Length) && (cache[playid + 1].time - cache[Math.Max(autoPlayStartId, 0)].time < elapsed))
@@ -541,8 +541,8 @@ namespace Medulla
 
 															cache[playid + 1].Repost(true);
 															playid++;
-															lm++;
-															if (lm > 20)
+															replayed++;
+															if (replayed > 20)
 															{
 																Console.WriteLine("Replaying too many packets, thresholding...");
 															}
@@ -718,11 +718,11 @@ namespace Medulla
 								return type;
 							}
 
-							dLog.Define(dobjects =>
+							dLog.Define(dLogPb =>
 							{
-								if (dobjects.Closing())
+								if (dLogPb.Closing())
 								{
-									dobjects.Panel.Exit();
+									dLogPb.Panel.Exit();
 									dLog = null;
 									return;
 								}
@@ -731,16 +731,16 @@ namespace Medulla
 								if (log == null)
 									log = new List<DLog.LogItem>();
 
-								var filted = log.Where(ll => TypeSuffix(ll.type) == "text").ToList();
+								var filtered = log.Where(ll => TypeSuffix(ll.type) == "text").ToList();
 
-								dobjects.Table("Text", ["Time", "Process", "Content"], filted.Count, (row, i) =>
+								dLogPb.Table("Text", ["Time", "Process", "Content"], filtered.Count, (row, i) =>
 								{
-									row.Label(filted[i].time.ToString("HH:mm:ss.fff"));
-									row.Label(filted[i].process);
-									row.Label(filted[i].content);
+									row.Label(filtered[i].time.ToString("HH:mm:ss.fff"));
+									row.Label(filtered[i].process);
+									row.Label(filtered[i].content);
 								}, 0, true);
 
-								dobjects.Panel.Repaint();
+								dLogPb.Panel.Repaint();
 							});
 						}
 						else
@@ -766,13 +766,13 @@ namespace Medulla
 						var methods = obj.GetType().GetMethods().Where(info => Attribute.IsDefined(info, typeof(Medulla.Types.IOObjectUtility))).ToArray();
 						var properties = obj.GetType().GetProperties();
 
-						Zok GoZok(FieldInfo fi)
+						MonitoredField ToMonitoredField(FieldInfo fi)
 						{
 							Func<string> func = null;
 							var monitor = fi.GetCustomAttribute<Medulla.Types.IOObjectMonitor>();
-							bool isColle = fi.FieldType.GetInterfaces().Any(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ICollection<>));
+							bool isCollection = fi.FieldType.GetInterfaces().Any(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ICollection<>));
 
-							if (isColle)
+							if (isCollection)
 							{
 								func = () =>
 								{
@@ -816,16 +816,16 @@ namespace Medulla
 								// Non collection object
 								func = () => fi?.GetValue(obj)?.ToString() ?? "/";
 							}
-							return new Zok
+							return new MonitoredField
 							{
 								key = objName + "." + fi.Name,
 								name = fi.Name,
 								desc = monitor.desc,
 								func = func,
 								fval = () => fi.GetValue(obj),
-								sigattr = fi.GetCustomAttribute<Medulla.Types.IOObjectWatch>(),
+								watch = fi.GetCustomAttribute<Medulla.Types.IOObjectWatch>(),
 								isprimitive = fi.FieldType.IsPrimitive,
-								iscollection = isColle,
+								iscollection = isCollection,
 								update = () =>
 								{
 									if (UITools.Input("输入" + fi.Name + "需要设定的值，什么也不输入则不再设定该值", func(), out string value, fi.FieldType.Name, "Input Required"))
@@ -878,16 +878,16 @@ namespace Medulla
 							};
 						}
 
-						Zok[] source = obj.GetType().GetFields()
+						MonitoredField[] source = obj.GetType().GetFields()
 							.Concat(obj.GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
 							.Distinct()
 							.Where(info => Attribute.IsDefined(info, typeof(Medulla.Types.IOObjectMonitor)))
-							.Select(GoZok).ToArray();
+							.Select(ToMonitoredField).ToArray();
 
 						var buttonText = methods.Select(p => p.Name).ToArray();
 
-						bool sd = false;
-						Action<PanelBuilder.Row, int> actionrow = null;
+						bool showDesc = false;
+						Action<PanelBuilder.Row, int> fieldsRow = null;
 						Action<PanelBuilder.Row, int> propertiesrow = null;
 						newpanel.Define(objpb =>
 						{
@@ -900,37 +900,37 @@ namespace Medulla
 							}
 							// Actions
 
-							if (objpb.ButtonGroup("Actions", buttonText, out int hb))
+							if (objpb.ButtonGroup("Actions", buttonText, out int actionId))
 							{
 								try
 								{
-									methods[hb].Invoke(obj, null);
+									methods[actionId].Invoke(obj, null);
 								}
 								catch (Exception ex)
 								{
-									UITools.Alert("Error on invoking " + methods[hb].Name + ", ex=" + ex.FormatEx());
+									UITools.Alert("Error on invoking " + methods[actionId].Name + ", ex=" + ex.FormatEx());
 								}
 							}
 
 							objpb.SeparatorText("Fields:");
 
-							objpb.Toggle("Display As Description", ref sd);
+							objpb.Toggle("Display As Description", ref showDesc);
 
-							objpb.Table(objName + " IOObjectMonitor", [sd ? "Field Desc" : "Field Name", "Value", "Actions"], source.Length, actionrow ??= (row, i) =>
+							objpb.Table(objName + " IOObjectMonitor", [showDesc ? "Field Desc" : "Field Name", "Value", "Actions"], source.Length, fieldsRow ??= (row, i) =>
 							{
-								var zok = source[i];
+								var monitored = source[i];
 
-								if (!sd)
-									row.Label(zok.name, zok.desc);
+								if (!showDesc)
+									row.Label(monitored.name, monitored.desc);
 								else
-									row.Label(zok.desc, "");
+									row.Label(monitored.desc, "");
 
-								string val = zok.func();
+								string val = monitored.func();
 
-								string key = objName + "." + zok.name;
+								string key = objName + "." + monitored.name;
 								if (forces.TryGetValue(key, out var force))
 								{
-									row.Label((val ?? "/") + "(*" + zok.force + ")", "");
+									row.Label((val ?? "/") + "(*" + monitored.force + ")", "");
 									force();
 								}
 								else
@@ -938,37 +938,37 @@ namespace Medulla
 									row.Label(val ?? "/", "");
 								}
 
-								if (zok.sigattr != null)
+								if (monitored.watch != null)
 								{
 									// do highlight
 
-									if (!Equals(zok.fval(), zok.sigattr.watchVal))
+									if (!Equals(monitored.fval(), monitored.watch.watchVal))
 									{
 										row.SetColor(Color.Red);
 									}
 								}
 
-								bool viewing = viewSources.ContainsKey(zok.key);
+								bool viewing = viewSources.ContainsKey(monitored.key);
 
-								if (!zok.iscollection)
+								if (!monitored.iscollection)
 								{
-									int xz = row.ButtonGroup([viewing ? "\uf070" : "\uf06e", "\uf040"], ["Add watch", "Force Set"]);
-									if (xz == 0)
+									int fieldAction = row.ButtonGroup([viewing ? "\uf070" : "\uf06e", "\uf040"], ["Add watch", "Force Set"]);
+									if (fieldAction == 0)
 									{
 										if (!viewing)
-											viewSources[zok.key] = zok;
+											viewSources[monitored.key] = monitored;
 										else
-											viewSources.TryRemove(zok.key, out var zok2);
+											viewSources.TryRemove(monitored.key, out _);
 									}
-									else if (xz == 1)
+									else if (fieldAction == 1)
 									{
 										try
 										{
-											zok.force = zok.update();
+											monitored.force = monitored.update();
 										}
 										catch (Exception ex)
 										{
-											UITools.Alert("Error setting field " + zok.name + ": " + ex.FormatEx());
+											UITools.Alert("Error setting field " + monitored.name + ": " + ex.FormatEx());
 										}
 									}
 								}
@@ -979,7 +979,7 @@ namespace Medulla
 										GUI.PromptOrBringToFront(pb =>
 										{
 											pb.Panel.ShowTitle("Values of " + key);
-											var val = zok.fval();
+											var val = monitored.fval();
 
 											if (val is System.Collections.IEnumerable enumerable)
 											{
@@ -1002,7 +1002,7 @@ namespace Medulla
 												pb.Panel.Exit();
 
 											pb.Panel.Repaint();
-										}, null, zok);
+										}, null, monitored);
 									}
 								}
 							}, 10, true, "IOObjectMonitor");
