@@ -25,12 +25,12 @@ namespace Medulla
         public int connections = 0;
         // internal:
         [IOObjectMonitor]
-        public static new bool log_writer = false;
+        public static bool log_writer = false;
         // webAPI/CycleGUI port
         #region staticProperties
         [ReplaceWithCompileInfo]
         [Category("Medulla Info"), Description("Version")]
-        public static new string CompileInfo => Properties.AssemblyInfo.cinfo;
+        public static string CompileInfo => Properties.AssemblyInfo.cinfo;
         [Category("Medulla Info"), Description("CycleGUI Port (deprecated: CycleGUI now shares WPort)")]
         public static int CPort { get; set; } = 8081;
         [Category("Medulla Info"), Description("WebAPI Port")]
@@ -196,14 +196,14 @@ namespace Medulla
                 Console.WriteLine($"[IO] Load {dll} failed:" + e.FormatEx()); return null;
             }
             Type[]? allTypes = null;
-            ReflectionTypeLoadException? excet = null;
+            ReflectionTypeLoadException? loadException = null;
             Type? tgtType = null;
             try
             {
                 // A lookup with throwOnError false returns null when the type is absent, so
                 // libraries without it skip straight to GetTypes.
-                var cost = library.GetType("Costura.AssemblyLoader", false);
-                var attach = cost?.GetMethod("Attach", BindingFlags.Static | BindingFlags.Public);
+                var costuraLoader = library.GetType("Costura.AssemblyLoader", false);
+                var attach = costuraLoader?.GetMethod("Attach", BindingFlags.Static | BindingFlags.Public);
                 if (attach != null)
                 {
                     Console.WriteLine(" Costura attach required assemblies for " + dll + "...");
@@ -215,7 +215,7 @@ namespace Medulla
             }
             catch (ReflectionTypeLoadException r)
             {
-                excet = r;
+                loadException = r;
                 Console.WriteLine($"[IO] Load {dll} with exception:" + r.FormatEx());
                 for (int i = 0; i < r.LoaderExceptions.Length; i++)
                 {
@@ -236,12 +236,12 @@ namespace Medulla
                     Console.WriteLine(dll + " didn't load MainIOObject");
                     // The loader errors are printed again here so the missing MainIOObject is
                     // shown next to the likely cause.
-                    if (excet != null)
+                    if (loadException != null)
                     {
-                        Console.WriteLine($"[IO] Load {dll} with exception:" + excet.FormatEx());
-                        for (int i = 0; i < excet.LoaderExceptions.Length; i++)
+                        Console.WriteLine($"[IO] Load {dll} with exception:" + loadException.FormatEx());
+                        for (int i = 0; i < loadException.LoaderExceptions.Length; i++)
                         {
-                            Exception e = excet.LoaderExceptions[i];
+                            Exception e = loadException.LoaderExceptions[i];
                             string? t = (e as TypeLoadException)?.TypeName;
                             Console.WriteLine($"[IO] Load {dll}.{t} failed:" + e.FormatEx());
                         }
