@@ -147,15 +147,15 @@ namespace Medulla.Core
                 IOObject obj = Objects[firstToken];
 
                 // One part reads the member; two parts set it from the text after '='.
-                string[] guideTokens = expr.Substring(1).Trim().Split('=');
-                string guideName = guideTokens[0].Trim();
-                var field = obj.GetType().GetField(guideName);
-                var prop = obj.GetType().GetProperty(guideName);
+                string[] memberTokens = expr.Substring(1).Trim().Split('=');
+                string memberName = memberTokens[0].Trim();
+                var field = obj.GetType().GetField(memberName);
+                var prop = obj.GetType().GetProperty(memberName);
 
                 if (field == null && prop == null)
-                    throw new Exception($"Field/Property {firstToken}.{guideName} not found");
+                    throw new Exception($"Field/Property {firstToken}.{memberName} not found");
 
-                if(guideTokens.Length == 1)
+                if(memberTokens.Length == 1)
                 {
                     //getter
                     object fetchVal = field?.GetValue(obj);
@@ -166,20 +166,20 @@ namespace Medulla.Core
                 } else
                 {
                     //setter
-                    var ftype = field?.FieldType;
-                    if(ftype == null)
-                        ftype = prop.PropertyType;
+                    var memberType = field?.FieldType;
+                    if(memberType == null)
+                        memberType = prop.PropertyType;
 
                     // Text is converted with the member type's TypeConverter, e.g. "5" becomes int
                     // 5 for an int field.
-                    var converter = TypeDescriptor.GetConverter(ftype);
-                    var nval = converter.ConvertFromString(guideTokens[1].Trim());
+                    var converter = TypeDescriptor.GetConverter(memberType);
+                    var value = converter.ConvertFromString(memberTokens[1].Trim());
 
                     if (field != null)
-                        field.SetValue(obj, nval);
+                        field.SetValue(obj, value);
                     else
-                        prop.SetValue(obj, nval);
-                    return nval;
+                        prop.SetValue(obj, value);
+                    return value;
                 }
             } else
             {
