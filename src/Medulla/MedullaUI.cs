@@ -460,14 +460,15 @@ namespace Medulla
 									pb2.Label("Warning: Enabling DLogDumpDisk will auto trim local recordings, if you just need to view data, suggest to turn off.");
 								}
 								string filter = pb2.TextInput("Filter(RegEx)", ".*", ".*").input;
-								if (pb2.Button("Load Local Recordings"))
+								// Both loads index a dlog folder and keep the records whose name matches the filter.
+								void LoadRecordings(string dir)
 								{
 									try
 									{
 										var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
 										lock (playLock)
 										{
-											cache = DObject.IndexLog("dlog");
+											cache = DObject.IndexLog(dir);
 											cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
 											playid = autoPlayStartId = -1;
 										}
@@ -478,24 +479,16 @@ namespace Medulla
 									}
 								}
 
+								if (pb2.Button("Load Local Recordings"))
+								{
+									LoadRecordings("dlog");
+								}
+
 								if (pb2.Button("Load From other dir"))
 								{
 									if (UITools.FileBrowser("Select dlog folder", out var dir, Path.Combine(Directory.GetCurrentDirectory(), "dlog"), true))
 									{
-										try
-										{
-											var regEx = new Regex("^" + filter + "$", RegexOptions.IgnoreCase);
-											lock (playLock)
-											{
-												cache = DObject.IndexLog(dir);
-												cache = cache.Where(p => regEx.IsMatch(p.name)).ToArray();
-												playid = autoPlayStartId = -1;
-											}
-										}
-										catch (RegexParseException ex)
-										{
-											UITools.Alert("Invalid filter: " + ex.Message, "Alert");
-										}
+										LoadRecordings(dir);
 									}
 								}
 
